@@ -147,14 +147,20 @@ static Object *Find(Engine *e, int kind, const GUID *key) {
     return NULL;
 }
 
+uint32_t FwpmEngineClose0(void *engine) {
+    Engine *e = engine;
+    DropObjects(e, 1);
+    free(e->objects);
+    free(e);
+    return 0;
+}
+
 uint32_t FwpmEngineOpen0(const void *server, uint32_t auth, void *identity, const void *session, void **engine) {
     Engine *e = calloc(1, sizeof(Engine));
     e->path = getenv("FWPUCLNT_STORE");
     *engine = NULL;
     if (e->path == NULL || LoadStore(e) != 0) {
-        DropObjects(e, 1);
-        free(e->objects);
-        free(e);
+        FwpmEngineClose0(e);
         return STORE_ERROR;
     }
     *engine = e;
@@ -166,14 +172,6 @@ uint32_t FwpmTransactionAbort0(void *engine) {
     for (int i = 0; i < e->count; i++) {
         e->objects[i].deleted = 0;
     }
-    return 0;
-}
-
-uint32_t FwpmEngineClose0(void *engine) {
-    Engine *e = engine;
-    DropObjects(e, 1);
-    free(e->objects);
-    free(e);
     return 0;
 }
 
