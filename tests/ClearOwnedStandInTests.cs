@@ -40,10 +40,10 @@ public class ClearOwnedStandInTests : IDisposable {
         ArkUpdateTrafficGuardCleanup.ComputeExpectedTargetDigest(
             ArkUpdateTrafficGuardCleanup.NormalizeLocalInstallDir(filterInstallDir)).CopyTo(data, 8);
         identity.GetBinaryForm(data, 40);
+        string dataHex = BitConverter.ToString(data).Replace("-", "");
         string text = "provider " + Key(65) + "\nsublayer " + Key(66) + "\n";
         foreach (byte key in filterKeys) {
-            text += "filter " + Key(key) + " " + Key(65) + " " + Key(66) + " " +
-                BitConverter.ToString(data).Replace("-", "") + "\n";
+            text += "filter " + Key(key) + " " + Key(65) + " " + Key(66) + " " + dataHex + "\n";
         }
         File.WriteAllText(store, text);
     }
