@@ -49,8 +49,7 @@ public static class ArkUpdateTrafficGuardCleanup {
     /// sublayer 66, and the eight filters 67 to 74.
     /// </summary>
     private static Guid GuardKey(byte last) {
-        return new Guid(unchecked((int)0x5434dac1), unchecked((short)0x1dd1),
-            unchecked((short)0x48bc), 0xbe, 0x9, 0xbe, 0xc4, 0xbe, 0x11, 0x20, last);
+        return new Guid(0x5434dac1, 0x1dd1, 0x48bc, 0xbe, 0x9, 0xbe, 0xc4, 0xbe, 0x11, 0x20, last);
     }
 
     /// <summary>
